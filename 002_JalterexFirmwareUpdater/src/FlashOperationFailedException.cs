@@ -1,0 +1,17 @@
+using System;
+
+namespace Jalterex.FirmwareUpdater
+{
+    /// <summary>
+    /// Carries a fixed message and no inner exception.
+    /// </summary>
+    public sealed class FlashOperationFailedException
+        : Exception
+    {
+        public FlashOperationFailedException()
+            : base("Flashing operation has failed.")
+        {
+            // EMPTY
+        }
+    }
+}

@@ -1,0 +1,132 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace SerialPortWrapper {
+    public static class LinkWaitForAsync {
+        /// <summary>
+        /// -10000 ticks is -1 ms, the value Timer and TimeSpan-based waits treat as infinite, so
+        /// overloads without a timeout wait until the pattern arrives or the token is cancelled.
+        /// </summary>
+        const long InfiniteTicks = -10000;
+
+        public static Task<bool> WaitForAsync(
+            this ILink link, byte[] array, CancellationToken cancellationToken) {
+            return WaitForAsyncImpl(link, array, 0, array.Length, new TimeSpan(InfiniteTicks), cancellationToken);
+        }
+
+        public static Task<bool> WaitForAsync(
+            this ILink link, byte[] array, int offset, int count, CancellationToken cancellationToken) {
+            return WaitForAsyncImpl(
+                link,
+                array,
+                offset,
+                count,
+                new TimeSpan(InfiniteTicks),
+                cancellationToken);
+        }
+
+        public static Task<bool> WaitForAsync(
+            this ILink link, ArraySegment<byte> arraySegment, CancellationToken cancellationToken) {
+            return WaitForAsyncImpl(
+                link,
+                arraySegment.Array,
+                arraySegment.Offset,
+                arraySegment.Count,
+                new TimeSpan(InfiniteTicks),
+                cancellationToken);
+        }
+
+        public static Task<bool> WaitForAsync(this ILink link, byte[] array,
+            TimeSpan timeout, CancellationToken cancellationToken) {
+            return WaitForAsyncImpl(link, array, 0, array.Length, timeout, cancellationToken);
+        }
+
+        public static Task<bool> WaitForAsync(this ILink link, byte[] array,
+            int offset, int count, TimeSpan timeout, CancellationToken cancellationToken) {
+            return WaitForAsyncImpl(link, array, offset, count, timeout, cancellationToken);
+        }
+
+        public static Task<bool> WaitForAsync(this ILink link, ArraySegment<byte> arraySegment,
+            TimeSpan timeout, CancellationToken cancellationToken) {
+            return WaitForAsyncImpl(link, arraySegment.Array, arraySegment.Offset, arraySegment.Count,
+                timeout, cancellationToken);
+        }
+
+        /// <summary>
+        /// Waits until the bytes array[offset..offset+count) show up in the incoming data. Timer,
+        /// cancellation and reader all finish the same completion with Try* calls, so whichever
+        /// comes first decides the result and the others become no-ops.
+        /// </summary>
+        static async Task<bool> WaitForAsyncImpl(ILink link, byte[] array, int offset,
+            int count, TimeSpan timeout, CancellationToken cancellationToken) {
+
+            var completion = new TaskCompletionSource<bool>();
+            Timer timer = null;
+
+            var registration = default(CancellationTokenRegistration);
+
+            try {
+                // A zero, negative or infinite timeout creates no timer.
+                if (timeout > TimeSpan.Zero) {
+                    // The period is infinite, so the timer fires at most once.
+                    timer = new Timer(x => ((TaskCompletionSource<bool>)x)?.TrySetResult(false),
+                        completion, timeout, new TimeSpan(InfiniteTicks));
+                }
+
+                if (cancellationToken.CanBeCanceled) {
+                    registration = cancellationToken.Register(
+                        x => ((TaskCompletionSource<bool>)x).TrySetResult(false), completion);
+                }
+
+                // Not awaited: its outcome reaches the caller only through completion.
+                ReceiveDataAsync(completion, link, array, offset, count, cancellationToken);
+
+                return await completion.Task.ConfigureAwait(false);
+            }
+            finally {
+                await registration.DisposeAsync();
+                if (timer != null)
+                    await timer.DisposeAsync();
+            }
+        }
+
+        static async Task ReceiveDataAsync(TaskCompletionSource<bool> completion, ILink link,
+            byte[] array, int offset, int count, CancellationToken cancellationToken) {
+            try {
+                var buffer = new byte[1024];
+                var read = 0;
+                var remaining = buffer.Length;
+                while (!cancellationToken.IsCancellationRequested) {
+                    var x = await link.ReadAsync(buffer, read, remaining, cancellationToken)
+                        .ConfigureAwait(continueOnCapturedContext: false);
+                    read += x;
+                    remaining -= x;
+                    // The whole accumulated buffer is searched from the start each time, so a
+                    // pattern split across two reads is still found.
+                    if (read >= count && Helpers.IndexOf(buffer, 0, read, array, offset, count) >= 0) {
+                        completion.TrySetResult(true);
+                        return;
+                    }
+
+                    if (remaining == 0) {
+                        // Doubling keeps room for the next read, e.g. 1024 full bytes become a
+                        // 2048 buffer with 1024 remaining.
+                        Array.Resize(ref buffer, buffer.Length << 1);
+                        remaining = buffer.Length - read;
+                    }
+                }
+            }
+            catch (OperationCanceledException) {
+                completion.TrySetResult(false);
+            }
+            catch (Exception ex) {
+                completion.TrySetException(ex);
+            }
+            finally {
+                // Covers a loop that ends because the token was cancelled without throwing.
+                completion.TrySetResult(false);
+            }
+        }
+    }
+}
