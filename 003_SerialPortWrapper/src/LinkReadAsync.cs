@@ -7,7 +7,7 @@ public static class LinkReadAsync
     /// </summary>
     public static Task<int> ReadAsync(this ILink link, byte[] array, CancellationToken cancellationToken) 
     {
-        // Returns bytes still missing as defined by the link, not bytes read.
+        // Returns the bytes read, or -1 when the link fails.
         return link.ReadAsync(array, 0, array.Length, cancellationToken);
     }
 

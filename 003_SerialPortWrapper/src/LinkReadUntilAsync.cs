@@ -145,8 +145,7 @@ public static class LinkReadUntilAsync
             while (!cancellationToken.IsCancellationRequested)
             {
                 var count = await link.ReadAsync(buffer, read, remaining, cancellationToken).ConfigureAwait(false);
-                // The count is treated as bytes read, while the links report bytes still missing;
-                // a change on either side must keep the two in line.
+                // ILink reports the bytes read, or -1 when the link fails.
                 read += count;
                 remaining -= count;
                 // The predicate always sees the data from index 0, so a marker is found anywhere

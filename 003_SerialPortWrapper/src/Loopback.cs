@@ -1,8 +1,18 @@
 namespace SerialPortWrapper;
 
-public partial class Loopback : ILink, IAsyncDisposable
+public partial class Loopback : IStreamLink, IAsyncDisposable
 {
     public bool RetryOnEof { get; } = true;
+
+    /// <summary>
+    /// The stream this link reads from; the caller attaches it.
+    /// </summary>
+    public Stream? LinkStreamWrite { get; set; }
+
+    /// <summary>
+    /// The stream this link writes to; the caller attaches it.
+    /// </summary>
+    public Stream? LinkStreamRead { get; set; }
 
     public async Task<bool> ConnectAsync(CancellationToken cancellationToken)
     {

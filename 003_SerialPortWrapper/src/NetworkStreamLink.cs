@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 namespace SerialPortWrapper;
 
-public partial class NetworkStreamLink : ILink, IAsyncDisposable, IDisposable
+public partial class NetworkStreamLink : IStreamLink, IAsyncDisposable, IDisposable
 {
     /// <summary>
     /// Set on the first read or write so the read timeout is applied to the stream only once per
@@ -20,6 +20,10 @@ public partial class NetworkStreamLink : ILink, IAsyncDisposable, IDisposable
     }
 
     public EndPoint Remote { get; }
+
+    public TcpClient? TcpClient { get; private set; }
+
+    public NetworkStream? NetworkStream { get; private set; }
 
     /// <summary>
     /// Returns false on any connection failure instead of throwing; on success the stream is ready
