@@ -32,7 +32,7 @@ namespace Jalterex.FirmwareUpdater
             {
                 // The short pause before each attempt gives the link time to settle after the
                 // previous try.
-                await Tasks.Delay(200, cancellationToken).ConfigureAwait(false);
+                await Task.Delay(200, cancellationToken).ConfigureAwait(false);
 
                 // A failed open ends the operation with Error at once; the remaining retries are
                 // not used.
@@ -41,7 +41,7 @@ namespace Jalterex.FirmwareUpdater
 
                 if (await EnterTransparentMode(port, cancellationToken).ConfigureAwait(false))
                 {
-                    await Tasks.Delay(200, cancellationToken).ConfigureAwait(false);
+                    await Task.Delay(200, cancellationToken).ConfigureAwait(false);
 
                     if (await WaitForBootloaderStart(port, cancellationToken))
                         return Result.Ok;

@@ -51,7 +51,7 @@ namespace Jalterex.FirmwareUpdater
             while (retryAttempt < _retryCount)
             {
                 // A 200 ms pause comes before every attempt, so four attempts add at least 800 ms.
-                await Tasks.Delay(200, cancellationToken).ConfigureAwait(false);
+                await Task.Delay(200, cancellationToken).ConfigureAwait(false);
                 var isOpen = await port.OpenAsync(cancellationToken).ConfigureAwait(false);
                 if (isOpen == false)
                 {
@@ -59,7 +59,7 @@ namespace Jalterex.FirmwareUpdater
                 }
                 if (await EnterBootMode(port, cancellationToken).ConfigureAwait(false) == true)
                 {
-                    await Tasks.Delay(200, cancellationToken).ConfigureAwait(false);
+                    await Task.Delay(200, cancellationToken).ConfigureAwait(false);
                     // What follows the boot command depends on the device type. TM waits a fixed
                     // 10 s, NORBETRA watches the output, and the rest get a close and reopen. All but a
                     // successful NORBETRA then fall through to the 10 s read for "CCCC".
@@ -67,7 +67,7 @@ namespace Jalterex.FirmwareUpdater
                     {
                         case DeviceType.TM:
                         {
-                            await Tasks.Delay(10000, cancellationToken).ConfigureAwait(false);
+                            await Task.Delay(10000, cancellationToken).ConfigureAwait(false);
                             break;
                         }
                         case DeviceType.NORBETRA:
@@ -137,7 +137,7 @@ namespace Jalterex.FirmwareUpdater
         protected static async Task ReopenPort(IPort port, CancellationToken cancellationToken)
         {
             await port.CloseAsync(cancellationToken).ConfigureAwait(false);
-            await Tasks.Delay(10000, cancellationToken).ConfigureAwait(false);
+            await Task.Delay(10000, cancellationToken).ConfigureAwait(false);
             await port.OpenAsync(cancellationToken).ConfigureAwait(false);
         }
 

@@ -40,7 +40,7 @@ namespace Jalterex.FirmwareUpdater
         public override async Task<Result> TryExecute(IPort port, int timeout, CancellationToken cancellationToken)
         {
             var response = await port.ReadRegexAsync(_assetImgRegex, WaitForResponseTmo, cancellationToken).ConfigureAwait(false);
-            if(!response.Success)
+            if(response?.Success != true)
             {
                 return Result.Error;
             }
@@ -58,7 +58,7 @@ namespace Jalterex.FirmwareUpdater
         private async Task<bool> RestartBlueNrg(IPort port, CancellationToken cancellationToken)
         {
             await port.WriteStringAsync(ResetBlueNrgRequest, cancellationToken).ConfigureAwait(false);
-            await Tasks.Delay(200, cancellationToken).ConfigureAwait(false);
+            await Task.Delay(200, cancellationToken).ConfigureAwait(false);
             // Polls "asset info" up to 30 times, waiting up to 10 s for each reply. Replies
             // without "Code Version:" trigger another poll. A version line that fails the regex
             // ends with false. A parsed version that differs keeps polling.

@@ -56,7 +56,7 @@ namespace Jalterex.FirmwareUpdater
             // Cleared first so that a failed build does not leave packets from an earlier run.
             _packets = null;
 
-            return _events.Execute(FlashOperationState.CreatePackets, x => Tasks.FromResult(x.Item1.CreatePackets(x.Item2)), (this, port));
+            return _events.Execute(FlashOperationState.CreatePackets, x => Task.FromResult(x.Item1.CreatePackets(x.Item2)), (this, port));
         }
 
         private bool CreatePackets(IPort port)
@@ -195,7 +195,7 @@ namespace Jalterex.FirmwareUpdater
                     {
                         // The device is restarting, so the search waits 5 s before starting. Any
                         // exception, including cancellation, gives false instead of propagating.
-                        await Tasks.Delay(5000, x.Item3).ConfigureAwait(false);
+                        await Task.Delay(5000, x.Item3).ConfigureAwait(false);
                         return await WaitForDeviceOperator.WaitForDeviceAsync(
                                 x.Item1,
                                 x.Item2,

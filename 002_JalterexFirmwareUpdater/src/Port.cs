@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using NLog;
+using SerialPortWrapper;
 
 namespace Jalterex.FirmwareUpdater
 {
@@ -23,7 +24,7 @@ namespace Jalterex.FirmwareUpdater
         /// The logger name embeds the port name, so every log line is tagged with the port it came
         /// from.
         /// </summary>
-        protected Port(PortType type, string name, DeviceType deviceType = DeviceType.Unknown)
+        protected Port(ConnectionType type, string name, DeviceType deviceType = DeviceType.Unknown)
         {
             Log = LogManager.GetLogger($"PORT[{name}]");
             Log.Info("Created");
@@ -32,7 +33,7 @@ namespace Jalterex.FirmwareUpdater
             DeviceType = deviceType;
         }
 
-        public PortType Type { get; }
+        public ConnectionType Type { get; }
         public string Name { get; }
         public DeviceType DeviceType { get; private set; }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
+using SerialPortWrapper;
 
 namespace Jalterex.FirmwareUpdater
 {
@@ -34,19 +35,19 @@ namespace Jalterex.FirmwareUpdater
                 // Only names starting with an upper-case "COM" become serial ports; every other
                 // name, including "com3", is treated as a Bluetooth address.
                 case string _ when name.StartsWith("COM"):
-                    return Create(PortType.COM, name, deviceType);
+                    return Create(ConnectionType.Com, name, deviceType);
                 default:
-                    return Create(PortType.BlueTooth, name, deviceType);
+                    return Create(ConnectionType.BlueTooth, name, deviceType);
             }
         }
 
-        public IPort Create(PortType type, string name, DeviceType deviceType = DeviceType.Unknown)
+        public IPort Create(ConnectionType type, string name, DeviceType deviceType = DeviceType.Unknown)
         {
             switch (type)
             {
-                case PortType.COM:
+                case ConnectionType.Com:
                     return new ComPort(name, deviceType);
-                case PortType.BlueTooth:
+                case ConnectionType.BlueTooth:
                     return new BtPort(name, deviceType);
                 default:
                     throw new NotSupportedException($"{type} is not supported port type.");

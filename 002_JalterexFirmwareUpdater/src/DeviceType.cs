@@ -1,0 +1,10 @@
+namespace Jalterex.FirmwareUpdater
+{
+    public enum DeviceType
+    {
+        Unknown,
+        TM,
+        TSM,
+        NORBETRA
+    }
+}

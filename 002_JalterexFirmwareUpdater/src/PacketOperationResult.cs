@@ -1,0 +1,11 @@
+namespace Jalterex.FirmwareUpdater
+{
+    /// <summary>
+    /// The reply a sent packet waits for: ACK alone, or ACK followed by 'C'.
+    /// </summary>
+    public enum PacketOperationResult
+    {
+        Ack,
+        AckWithC
+    }
+}
