@@ -3,6 +3,7 @@
 //   DeviceStandIn bluetooth PORT [options]  a loopback TCP port for the Bluetooth stand-in
 // Options: --type NORBETRA|TM|TSM --imei N --version X.Y.Z --device-id N --spec-id N
 //          --module-version X.Y.Z --image FILE (where the received image is kept)
+using System.Runtime.InteropServices;
 using DeviceStandIn;
 
 if (args.Length < 2 || args.Length % 2 != 0 || (args[0] != "serial" && args[0] != "bluetooth"))
@@ -26,8 +27,7 @@ for (var i = 2; i < args.Length; i += 2)
         default: Console.Error.WriteLine($"unknown option {args[i]}"); return 2;
     }
 }
-var device = new Device(options);
-AppDomain.CurrentDomain.ProcessExit += (_, _) => device.Dispose();
+using var device = new Device(options);
 if (args[0] == "serial")
 {
     device.StartSerial(args[1]);
@@ -38,5 +38,9 @@ else
     var port = device.StartBluetooth(int.Parse(args[1]));
     Console.WriteLine($"{options.Type} device on Bluetooth port localhost:{port}, image kept in {options.ImagePath}");
 }
-Thread.Sleep(Timeout.Infinite);
+// Runs until Ctrl+C or kill; leaving disposes the device, which removes the serial port's link.
+using var stopped = new ManualResetEventSlim();
+using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; stopped.Set(); });
+using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stopped.Set(); });
+stopped.Wait();
 return 0;
