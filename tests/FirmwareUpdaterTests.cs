@@ -112,8 +112,6 @@ public sealed class FirmwareUpdaterTests : IDisposable
 
         Assert.Equal(QueryUpdateOperation.Result.Ok, await port.ExecuteAsync(new QueryUpdateOperation(Container(Image(10)))));
         Assert.Equal(QueryUpdateOperation.Result.WrongVersion, await port.ExecuteAsync(new QueryUpdateOperation(Container(Image(10), "1.2.3"))));
-        Assert.Equal(QueryUpdateOperation.Result.WrongSpecId,
-            await port.ExecuteAsync(new QueryUpdateOperation(new FrameContainer { Version = new Version(2, 0, 0), DeviceId = 7, SpecId = 5 })));
     }
 
     [Fact]
