@@ -48,6 +48,15 @@ public sealed class LinkTests : IDisposable
         await _peer.WriteAsync(Encoding.ASCII.GetBytes("NG\r\n"));
         Assert.Equal("PONG\r\n", (await reply).Value.Text);
 
+        // Reads that end when the line goes quiet: each exchange gets its own reply.
+        foreach (var answer in new[] { "ONE\r\n", "TWO\r\n" })
+        {
+            Assert.True((await _link.WriteAsync(new TextCommand("NEXT\r\n"), Within(5))).IsSuccess);
+            await ReceiveAsync(_peer.Input, "NEXT\r\n");
+            await _peer.WriteAsync(Encoding.ASCII.GetBytes(answer));
+            Assert.Equal(answer, (await _link.ReadAsync(Within(5))).Value.Text);
+        }
+
         var frame = Frame(ProtocolId, 1, 2, 3);
         await _peer.WriteAsync(frame);
         Assert.Equal(frame, (await _link.ReadAsync(ProtocolId, CommandId, Within(5))).Value.Binary);

@@ -24,6 +24,7 @@ namespace SerialPortWrapper
             var offset = 0;
             var stream = serialPort.BaseStream;
             var port = serialPort.PortName;
+            using var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
             while (!cancellationToken.IsCancellationRequested)
             {
@@ -32,11 +33,12 @@ namespace SerialPortWrapper
                     var waitTask = Task.Delay(200, cancellationToken);
                     // Data accumulates at offset; a response larger than the buffer leaves a
                     // zero-length read and the loop keeps spinning.
-                    var resultTask = stream.ReadAsync(_readBuffer, offset, _readBuffer.Length - offset, cancellationToken);
+                    var resultTask = stream.ReadAsync(_readBuffer, offset, _readBuffer.Length - offset, readCancellation.Token);
                     await Task.WhenAny(resultTask, waitTask).ConfigureAwait(false);
 
-                    // The 200 ms timer only decides whether to stop; the pending read is still
-                    // awaited below, so every loop waits for at least one read to finish.
+                    // The 200 ms timer only decides whether to stop; when it stops the loop the
+                    // pending read is cancelled, so the next read on the port gets the next bytes.
+                    // Otherwise the pending read is awaited below.
                     if (waitTask.IsCompleted)
                     {
                         if (expectedEnd == null || expectedEnd.Length == 0)
@@ -44,6 +46,7 @@ namespace SerialPortWrapper
                             Log.Debug($"End of data not expected. Reading completed. Got {offset} bytes.");
                             if (offset != 0)
                             {
+                                readCancellation.Cancel();
                                 break;
                             }
                         }
