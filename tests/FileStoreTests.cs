@@ -99,6 +99,7 @@ public sealed class FileStoreTests : IDisposable
         var entries = zip.Cast<ZipEntry>().ToDictionary(e => e.Name);
         Assert.Equal(new[] { "a.txt", "sub/b.txt" }, entries.Keys.Order());
         Assert.True(entries["sub/b.txt"].IsCrypted);
+        Assert.Equal(256, entries["sub/b.txt"].AESKeySize);
         using var reader = new StreamReader(zip.GetInputStream(entries["sub/b.txt"]));
         Assert.Equal("second", reader.ReadToEnd());
     }

@@ -304,8 +304,8 @@ namespace NORBETRA.Portation
         {
             try
             {
-                var fsOut = File.Create(outPathname);
-                var zipStream = new ZipOutputStream(fsOut);
+                using var fsOut = File.Create(outPathname);
+                using var zipStream = new ZipOutputStream(fsOut);
 
                 // SharpZipLib levels run from 0 to 9; 3 trades size for speed.
                 zipStream.SetLevel(3);
@@ -318,7 +318,8 @@ namespace NORBETRA.Portation
 
                 CompressFolder(folderName, zipStream, folderOffset);
 
-                // With IsStreamOwner set, Close also closes fsOut.
+                // With IsStreamOwner set, Close also closes fsOut; on a failure the using
+                // declarations close both.
                 zipStream.IsStreamOwner = true;
                 zipStream.Close();
 
@@ -353,6 +354,13 @@ namespace NORBETRA.Portation
 
                 newEntry.Size = fi.Length;
 
+                // With a password, each entry is AES-256 encrypted rather than with the weak
+                // legacy zip cipher.
+                if (!string.IsNullOrEmpty(zipStream.Password))
+                {
+                    newEntry.AESKeySize = 256;
+                }
+
                 zipStream.PutNextEntry(newEntry);
 
                 byte[] buffer = new byte[4096];
@@ -373,16 +381,16 @@ namespace NORBETRA.Portation
         }
 
         /// <summary>
-        /// Creates a missing parent directory and overwrites an existing file. A path with no
-        /// directory part, such as a root, becomes an ArgumentException. Every failure is only
-        /// logged, so the caller cannot detect it.
+        /// Creates a missing parent directory and overwrites an existing file; a bare file name is
+        /// written to the current directory. A root path, which has no directory part, becomes an
+        /// ArgumentException. Every failure is logged and reported by returning false.
         /// </summary>
-        public void Save(string filePath, byte[] fileBytes)
+        public bool Save(string filePath, byte[] fileBytes)
         {
             try
             {
                 var directory = Path.GetDirectoryName(filePath) ?? throw new ArgumentException(filePath);
-                if (!Directory.Exists(directory))
+                if (directory != string.Empty && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }
@@ -390,22 +398,24 @@ namespace NORBETRA.Portation
                 {
                     outStream.Write(fileBytes, 0, fileBytes.Length);
                 }
+                return true;
             }
             catch (Exception e)
             {
                 Log.Error(e, "Failed to save bytes");
             }
+            return false;
         }
 
         /// <summary>
-        /// Same directory handling as the byte overload, but reports failure by returning false.
+        /// Same directory handling and failure report as the byte overload.
         /// </summary>
         public bool Save(string filePath, StringBuilder stringBuilder)
         {
             try
             {
                 var directory = Path.GetDirectoryName(filePath) ?? throw new ArgumentException(filePath);
-                if (!Directory.Exists(directory))
+                if (directory != string.Empty && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }
