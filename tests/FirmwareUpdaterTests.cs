@@ -198,6 +198,7 @@ public sealed class FirmwareUpdaterTests : IDisposable
         Assert.False(await port.WriteStringAsync(".ver\r\n", 1000));
         Assert.False(await port.OpenAsync(1000));
         Assert.Equal(-1, await read);
+        Assert.False(await port.OpenAsync(1000, new CancellationToken(true)));
 
         var silentPath = NewPortPath();
         using var silent = new PseudoTerminal(silentPath);
@@ -205,6 +206,7 @@ public sealed class FirmwareUpdaterTests : IDisposable
         var missing = Track(PortFactory.Default.Create(ConnectionType.Com, NewPortPath()));
         Assert.Equal(QueryUpdateOperation.Result.Timeout, await silentPort.ExecuteAsync(new QueryUpdateOperation(Container(Image(10)))));
         Assert.Equal(QueryUpdateOperation.Result.Error, await missing.ExecuteAsync(new QueryUpdateOperation(Container(Image(10)))));
+        Assert.True(await ProcessorTimeOf(() => missing.ExecuteAsync(".ver\r\n", new Regex("VER"), Within(1))) < TimeSpan.FromMilliseconds(500));
 
         var (events, log) = RecordedEvents();
         await Assert.ThrowsAsync<FlashOperationFailedException>(() =>

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text;
 using System.Threading.Channels;
 using SerialPortWrapper;
@@ -19,6 +20,16 @@ internal static class TestSupport
     public static string NewPortPath() => Path.Combine(Path.GetTempPath(), $"tty-{Guid.NewGuid():N}");
 
     public static CancellationToken Within(int seconds) => new CancellationTokenSource(TimeSpan.FromSeconds(seconds)).Token;
+
+    /// <summary>
+    /// The processor time the whole process spends while the call runs; a loop that spins shows up here.
+    /// </summary>
+    public static async Task<TimeSpan> ProcessorTimeOf(Func<Task> call)
+    {
+        var before = Process.GetCurrentProcess().TotalProcessorTime;
+        await call();
+        return Process.GetCurrentProcess().TotalProcessorTime - before;
+    }
 
     /// <summary>
     /// Reads what the other side wrote until the text has arrived.

@@ -105,15 +105,17 @@ namespace Jalterex.FirmwareUpdater
 
         /// <summary>
         /// Collects output until either "CCCC" appears (returns true) or the local-bootloader
-        /// message appears (reopens the port, returns false). Matching against the whole
-        /// accumulated text also catches markers split across reads.
+        /// message appears or 10 s pass (reopens the port, returns false). Matching against the
+        /// whole accumulated text also catches markers split across reads.
         /// </summary>
         protected async Task<bool> WaitForBootloaderStart(IPort port, CancellationToken cancellationToken)
         {
             var buffer = new StringBuilder();
-            while (true)
+            using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            cancellation.CancelAfter(10000);
+            while (!cancellation.IsCancellationRequested)
             {
-                var response = await port.ReadStringAsync(cancellationToken).ConfigureAwait(false);
+                var response = await port.ReadStringAsync(cancellation.Token).ConfigureAwait(false);
                 if (response != null)
                 {
                     buffer.Append(response);

@@ -50,8 +50,8 @@ namespace Jalterex.FirmwareUpdater
         public async Task<bool> OpenAsync(int timeout, CancellationToken cancellationToken = default)
         {
             // Zero wait: a call made while another operation holds the lock fails at once instead
-            // of queueing behind it.
-            if (!await _lock.WaitAsync(0, cancellationToken))
+            // of queueing behind it, and so does a call whose token is already cancelled.
+            if (cancellationToken.IsCancellationRequested || !await _lock.WaitAsync(0))
             {
                 Log.Error("Open failed. Unable to aquire lock.");
                 return false;
@@ -107,7 +107,7 @@ namespace Jalterex.FirmwareUpdater
         /// </summary>
         public async Task<bool> CloseAsync(int timeout, CancellationToken cancellationToken = default)
         {
-            if (!await _lock.WaitAsync(0, cancellationToken))
+            if (cancellationToken.IsCancellationRequested || !await _lock.WaitAsync(0))
             {
                 Log.Error("Close failed. Unable to aquire lock.");
                 return false;
@@ -158,7 +158,7 @@ namespace Jalterex.FirmwareUpdater
         public async Task<bool> WriteAsync(byte[] array, int offset, int count, int timeout,
             CancellationToken cancellationToken = default)
         {
-            if (!await _lock.WaitAsync(0, cancellationToken))
+            if (cancellationToken.IsCancellationRequested || !await _lock.WaitAsync(0))
             {
                 Log.Warn("Write failed. Unable to aquire lock.");
                 return false;
@@ -212,7 +212,7 @@ namespace Jalterex.FirmwareUpdater
         public async Task<int> ReadAsync(byte[] array, int offset, int count, int timeout,
             CancellationToken cancellationToken = default)
         {
-            if (!await _lock.WaitAsync(0, cancellationToken))
+            if (cancellationToken.IsCancellationRequested || !await _lock.WaitAsync(0))
             {
                 Log.Error("Read failed. Unable to aquire lock.");
                 return -1;
@@ -266,7 +266,7 @@ namespace Jalterex.FirmwareUpdater
         /// </summary>
         public async Task<bool> WaitForRemovalAsync(int timeout, CancellationToken cancellationToken = default)
         {
-            if (!await _lock.WaitAsync(0, cancellationToken))
+            if (cancellationToken.IsCancellationRequested || !await _lock.WaitAsync(0))
             {
                 Log.Error("Wait for removal failed. Unable to aquire lock.");
                 return false;
@@ -317,7 +317,7 @@ namespace Jalterex.FirmwareUpdater
         /// </summary>
         public async Task<bool> WaitForArrivalAsync(int timeout, CancellationToken cancellationToken = default)
         {
-            if (!await _lock.WaitAsync(0, cancellationToken))
+            if (cancellationToken.IsCancellationRequested || !await _lock.WaitAsync(0))
             {
                 Log.Error("Wait for arrival failed. Unable to aquire lock.");
                 return false;

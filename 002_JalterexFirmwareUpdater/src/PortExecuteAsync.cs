@@ -12,11 +12,14 @@ namespace Jalterex.FirmwareUpdater
         public static async Task<Match> ExecuteAsync(this IPort port, string command, Regex regex,
             CancellationToken cancellationToken)
         {
-            // Retries the write until it succeeds or the token cancels; if cancelled, the read
-            // below still runs on the cancelled token.
+            // Retries the write every 100 ms until it succeeds or the token cancels; if cancelled,
+            // the read below still runs on the cancelled token.
             while (!cancellationToken.IsCancellationRequested)
+            {
                 if (await port.WriteStringAsync(command, cancellationToken).ConfigureAwait(false))
                     break;
+                await Task.Delay(100).ConfigureAwait(false);
+            }
             return await port.ReadRegexAsync(regex, cancellationToken).ConfigureAwait(false);
         }
 
