@@ -75,6 +75,9 @@ public sealed class LinkTests : IDisposable
         var link = Link.BlueTooth();
 
         Assert.True((await link.OpenAsync("00:11:22:33:44:55", Within(5))).IsSuccess);
+        // Waits that time out stop their readers, so the next reply is not taken from the caller.
+        Assert.Null(await link.ReadUntilAsync((byte)'!', TimeSpan.FromMilliseconds(300), CancellationToken.None));
+        Assert.False(await link.WaitForAsync(new[] { (byte)'!' }, TimeSpan.FromMilliseconds(300), CancellationToken.None));
         Assert.True((await link.WriteAsync(new TextCommand(".ver\r\n"), Within(5))).IsSuccess);
         Assert.Equal("VER:NORBETRA,1.2.3\r", (await link.ReadAsync(Within(5), new[] { (byte)'\r' })).Value.Text);
 
@@ -121,6 +124,8 @@ public sealed class LinkTests : IDisposable
         Assert.Equal(new byte[] { 9, 8, 7 }, buffer);
         Assert.True(await network.WriteAsync(new byte[] { 5 }, 0, 1, Within(5)));
         Assert.Equal(5, server.GetStream().ReadByte());
+        server.Close();
+        Assert.True(await ProcessorTimeOf(() => network.ReadAsync(new byte[1], 0, 1, Within(1)).ContinueWith(_ => { })) < TimeSpan.FromMilliseconds(500));
         await network.DisposeAsync();
         Assert.Null(network.NetworkStream);
         listener.Stop();
@@ -187,7 +192,14 @@ public sealed class LinkTests : IDisposable
         await _peer.WriteAsync(Encoding.ASCII.GetBytes("LOxx"));
         Assert.True(await wait);
 
-        // Last: the reader behind a timed-out ReadUntilAsync goes on reading.
+        // A read still waiting when the link closes ends with no value.
+        var pending = _link.ReadAsync(CancellationToken.None, Encoding.ASCII.GetBytes("\r\n"));
+        await Task.Delay(300);
+        _link.Close();
+        Assert.False((await pending.WaitAsync(TimeSpan.FromSeconds(5))).HasValue);
+        await _link.OpenAsync(_path, Within(5));
+
+        // Last: a timed-out ReadUntilAsync may leave one serial read pending.
         Assert.Null(await _link.ReadUntilAsync((byte)'!', TimeSpan.FromMilliseconds(300), CancellationToken.None));
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -195,5 +207,26 @@ public sealed class LinkTests : IDisposable
         var endpoint = listener.LocalEndpoint;
         listener.Stop();
         Assert.False(await new NetworkStreamLink(endpoint).ConnectAsync(Within(5)));
+
+        // A Bluetooth peer that goes away mid-reply or mid-frame ends the read.
+        listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Environment.SetEnvironmentVariable(BluetoothClient.EndpointVariable, $"localhost:{((IPEndPoint)listener.LocalEndpoint).Port}");
+        var bluetooth = Link.BlueTooth();
+        Assert.True((await bluetooth.OpenAsync("00:11:22:33:44:55", Within(5))).IsSuccess);
+        using (var peer = await listener.AcceptTcpClientAsync())
+        {
+            await peer.GetStream().WriteAsync(Encoding.ASCII.GetBytes("abc"));
+        }
+        Assert.Equal("abc", (await Task.Run(() => bluetooth.ReadAsync(CancellationToken.None, Encoding.ASCII.GetBytes("\r\n"))).WaitAsync(TimeSpan.FromSeconds(5))).Value.Text);
+        bluetooth.Close();
+        Assert.True((await bluetooth.OpenAsync("00:11:22:33:44:55", Within(5))).IsSuccess);
+        using (var peer = await listener.AcceptTcpClientAsync())
+        {
+            await peer.GetStream().WriteAsync(ProtocolId);
+        }
+        Assert.False((await Task.Run(() => bluetooth.ReadAsync(ProtocolId, CommandId, CancellationToken.None)).WaitAsync(TimeSpan.FromSeconds(5))).HasValue);
+        bluetooth.Close();
+        listener.Stop();
     }
 }

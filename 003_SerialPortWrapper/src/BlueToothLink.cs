@@ -178,6 +178,7 @@ namespace SerialPortWrapper {
                     isConnected = true;
                 }
                 catch (SocketException ex) when (ex.NativeErrorCode == 10022) {
+                    _blueToothClient.Dispose();
                     if (retryCounter < 3) {
                         Log.Warn($"Socket might still be in use. Trying to reconnect {retryCounter} out of 3 times");
                         retryCounter++;

@@ -30,8 +30,13 @@ namespace SerialPortWrapper {
             cancellationToken.ThrowIfCancellationRequested();
             while (!cancellationToken.IsCancellationRequested) {
                 try {
-                    offset += await stream.ReadAsync(_readBuffer, offset, _readBuffer.Length - offset,
+                    var read = await stream.ReadAsync(_readBuffer, offset, _readBuffer.Length - offset,
                         cancellationToken);
+                    // Zero bytes: the peer closed the connection or the buffer is full, so no more
+                    // data can come.
+                    if (read == 0)
+                        break;
+                    offset += read;
                 }
                 catch (OperationCanceledException ex) {
                     Log.Error(ex.Message);
@@ -149,8 +154,8 @@ namespace SerialPortWrapper {
         }
 
         /// <summary>
-        /// Keeps reading until count bytes have arrived or the token is cancelled, and logs and
-        /// retries after exceptions.
+        /// Keeps reading until count bytes have arrived or the token is cancelled. A closed
+        /// connection or a read error is logged and thrown to the caller.
         /// </summary>
         private static async Task<int> ReadAdvancedAsync(Stream stream, byte[] buffer, int offset, int count,
             CancellationToken cancellationToken) {
@@ -159,6 +164,7 @@ namespace SerialPortWrapper {
             while (!cancellationToken.IsCancellationRequested) {
                 try {
                     var x = await stream.ReadAsync(buffer, offset, count, cancellationToken);
+                    if (x == 0) throw new EndOfStreamException();
                     read += x;
                     offset += x;
                     count -= x;
@@ -167,6 +173,7 @@ namespace SerialPortWrapper {
                 }
                 catch (Exception exception) {
                     Log.Warn(exception, "Error while reading.");
+                    throw;
                 }
             }
 

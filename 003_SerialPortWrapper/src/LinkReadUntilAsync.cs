@@ -91,6 +91,7 @@ public static class LinkReadUntilAsync
         TaskCompletionSource<byte[]?> completion = new TaskCompletionSource<byte[]?>();
         Timer? timer = null;
         CancellationTokenRegistration cancellationTokenRegistration = default;
+        using var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         try
         {
@@ -108,15 +109,16 @@ public static class LinkReadUntilAsync
             }
 
             // Deliberately not awaited; the result arrives through the completion source, and the
-            // reader can keep running after a timeout.
-            ReceiveDataAsync(completion, link, predicate, cancellationToken);
+            // reader is cancelled once the wait ends.
+            ReceiveDataAsync(completion, link, predicate, readCancellation.Token);
 
             return await completion.Task.ConfigureAwait(false);
         }
         finally
         {
-            // Dispose the registration and timer so neither can fire after the method has
-            // returned.
+            // Stop the reader, and dispose the registration and timer so neither can fire after
+            // the method has returned.
+            readCancellation.Cancel();
             await cancellationTokenRegistration.DisposeAsync();
             if (timer != null)
             {

@@ -65,6 +65,7 @@ namespace SerialPortWrapper {
             Timer timer = null;
 
             var registration = default(CancellationTokenRegistration);
+            using var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
             try {
                 // A zero, negative or infinite timeout creates no timer.
@@ -79,12 +80,14 @@ namespace SerialPortWrapper {
                         x => ((TaskCompletionSource<bool>)x).TrySetResult(false), completion);
                 }
 
-                // Not awaited: its outcome reaches the caller only through completion.
-                ReceiveDataAsync(completion, link, array, offset, count, cancellationToken);
+                // Not awaited: its outcome reaches the caller only through completion, and it is
+                // cancelled once the wait ends.
+                ReceiveDataAsync(completion, link, array, offset, count, readCancellation.Token);
 
                 return await completion.Task.ConfigureAwait(false);
             }
             finally {
+                readCancellation.Cancel();
                 await registration.DisposeAsync();
                 if (timer != null)
                     await timer.DisposeAsync();

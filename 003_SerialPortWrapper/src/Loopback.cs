@@ -46,6 +46,7 @@ public partial class Loopback : IStreamLink, IAsyncDisposable
                 {
                     break;
                 }
+                await Task.Delay(100);
                 continue;
             }
             offset += num;

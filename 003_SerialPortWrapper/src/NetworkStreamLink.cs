@@ -87,8 +87,8 @@ public partial class NetworkStreamLink : IStreamLink, IAsyncDisposable, IDisposa
             this.alreadyModified = true;
         }
         int totalRead = 0;
-        // With RetryOnEof set, a closed peer returns 0 repeatedly and the loop spins until
-        // cancellation.
+        // With RetryOnEof set, a closed peer returns 0 repeatedly and the loop asks again every
+        // 100 ms until cancellation.
         while (count > 0 && !cancellationToken.IsCancellationRequested)
         {
             int num = await NetworkStream.ReadAsync(array, offset, count, cancellationToken).ConfigureAwait(false);
@@ -98,6 +98,7 @@ public partial class NetworkStreamLink : IStreamLink, IAsyncDisposable, IDisposa
                 {
                     break;
                 }
+                await Task.Delay(100).ConfigureAwait(false);
                 continue;
             }
             offset += num;

@@ -61,6 +61,7 @@ namespace SerialPortWrapper
                 catch (Exception e)
                 {
                     Log.Error($"({port}) Error while reading: {e}");
+                    return (Response)null;
                 }
 
                 // Only the tail is compared, e.g. expectedEnd CrLf and offset 10 checks bytes 8

@@ -43,6 +43,7 @@ namespace SerialPortWrapper
 
             public void Complete(IAsyncResult asyncResult)
             {
+                _registration.Dispose();
                 try
                 {
                     // EndRead exceptions are moved onto the task so callers observe them when

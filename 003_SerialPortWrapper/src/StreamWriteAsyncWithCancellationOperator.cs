@@ -43,6 +43,7 @@ namespace SerialPortWrapper
 
             public void Complete(IAsyncResult asyncResult)
             {
+                _registration.Dispose();
                 try
                 {
                     // Write errors surface through the task rather than on the I/O callback
