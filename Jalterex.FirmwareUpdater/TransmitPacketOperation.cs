@@ -14,11 +14,11 @@ namespace Jalterex.FirmwareUpdater
         /**
          * Static fields
          */
-        private static readonly Regex Regex1 = new Regex("\u0006C", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        private static readonly Regex AckWithCRegex = new Regex("\u0006C", RegexOptions.Compiled | RegexOptions.CultureInvariant);
         /// <summary>
         /// The regex is unanchored, so a plain-ACK wait also accepts an ACK followed by 'C'.
         /// </summary>
-        private static readonly Regex Regex2 = new Regex("\x06", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        private static readonly Regex AckRegex = new Regex("\x06", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         /**
          * Fields
@@ -88,11 +88,11 @@ namespace Jalterex.FirmwareUpdater
             {
                 case PacketOperationResult.Ack:
                 {
-                    return Regex2;
+                    return AckRegex;
                 }
                 case PacketOperationResult.AckWithC:
                 {
-                    return Regex1;
+                    return AckWithCRegex;
                 }
                 default:
                 {

@@ -345,9 +345,7 @@ public static class Helpers
     {
         for (var i = 0; i < length; i++)
         {
-            var sb = array1![offset1++];
-            var b = array2![offset2++];
-            if (sb != b)
+            if (array1[offset1++] != array2[offset2++])
             {
                 return false;
             }

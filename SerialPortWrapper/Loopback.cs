@@ -39,8 +39,8 @@ public partial class Loopback : IStreamLink, IAsyncDisposable
         int countValue = count;
         while (count > 0 && !cancellationToken.IsCancellationRequested)
         {
-            int num = await LinkStreamWrite.ReadAsync(array, offset, count, cancellationToken);
-            if (num == 0)
+            int bytesRead = await LinkStreamWrite.ReadAsync(array, offset, count, cancellationToken);
+            if (bytesRead == 0)
             {
                 if (!RetryOnEof)
                 {
@@ -49,9 +49,9 @@ public partial class Loopback : IStreamLink, IAsyncDisposable
                 await Task.Delay(100);
                 continue;
             }
-            offset += num;
-            totalRead += num;
-            count -= num;
+            offset += bytesRead;
+            totalRead += bytesRead;
+            count -= bytesRead;
         }
 
         // Like the network link, returns the bytes still missing rather than the bytes read.

@@ -9,7 +9,7 @@ public partial class NetworkStreamLink : IStreamLink, IAsyncDisposable, IDisposa
     /// Set on the first read or write so the read timeout is applied to the stream only once per
     /// connection.
     /// </summary>
-    private bool alreadyModified = false;
+    private bool readTimeoutSet = false;
 
     public bool RetryOnEof { get; }
 
@@ -81,18 +81,17 @@ public partial class NetworkStreamLink : IStreamLink, IAsyncDisposable, IDisposa
         {
             throw new InvalidOperationException("NetworkStream is null");
         }
-        if (!this.alreadyModified)
+        if (!this.readTimeoutSet)
         {
             this.NetworkStream.ReadTimeout = 3000;
-            this.alreadyModified = true;
+            this.readTimeoutSet = true;
         }
-        int totalRead = 0;
         // With RetryOnEof set, a closed peer returns 0 repeatedly and the loop asks again every
         // 100 ms until cancellation.
         while (count > 0 && !cancellationToken.IsCancellationRequested)
         {
-            int num = await NetworkStream.ReadAsync(array, offset, count, cancellationToken).ConfigureAwait(false);
-            if (num == 0)
+            int bytesRead = await NetworkStream.ReadAsync(array, offset, count, cancellationToken).ConfigureAwait(false);
+            if (bytesRead == 0)
             {
                 if (!RetryOnEof)
                 {
@@ -101,9 +100,8 @@ public partial class NetworkStreamLink : IStreamLink, IAsyncDisposable, IDisposa
                 await Task.Delay(100).ConfigureAwait(false);
                 continue;
             }
-            offset += num;
-            totalRead += num;
-            count -= num;
+            offset += bytesRead;
+            count -= bytesRead;
         }
         // Example: count 10 with 4 bytes read before the loop stops returns 6.
         return count;
@@ -115,10 +113,10 @@ public partial class NetworkStreamLink : IStreamLink, IAsyncDisposable, IDisposa
         {
             throw new InvalidOperationException("NetworkStream is null");
         }
-        if (!this.alreadyModified)
+        if (!this.readTimeoutSet)
         {
             this.NetworkStream.ReadTimeout = 3000;
-            this.alreadyModified = true;
+            this.readTimeoutSet = true;
         }
         await NetworkStream.WriteAsync(array, offset, count, cancellationToken).ConfigureAwait(false);
         return true;

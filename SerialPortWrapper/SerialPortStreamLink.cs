@@ -7,12 +7,11 @@ public class SerialPortStreamLink: IStreamLink, IAsyncDisposable, IDisposable
     /// <summary>
     /// Ensures the read timeout is set on the port only once, on the first read or write.
     /// </summary>
-    private bool alreadyModified = false;
+    private bool readTimeoutSet = false;
 
     public SerialPortStreamLink(SerialPort serialPort)
     {
         this.Port = serialPort;
-        this.alreadyModified = false;
     }
 
     /// <summary>
@@ -33,10 +32,10 @@ public class SerialPortStreamLink: IStreamLink, IAsyncDisposable, IDisposable
         {
             throw new InvalidOperationException("serialPort is null");
         }
-        if (!this.alreadyModified)
+        if (!this.readTimeoutSet)
         {
             this.Port.ReadTimeout = (int)TimeSpan.FromSeconds(3).TotalMilliseconds;
-            this.alreadyModified = true;
+            this.readTimeoutSet = true;
         }
         int numberOfBytesRead = await this.Port.BaseStream.ReadAsync(array, offset, count, cancellationToken).ConfigureAwait(false);
         // Returns the number of bytes not filled; example: count 8 with 3 bytes read returns 5.
@@ -49,10 +48,10 @@ public class SerialPortStreamLink: IStreamLink, IAsyncDisposable, IDisposable
         {
             throw new InvalidOperationException("serialPort is null");
         }
-        if (!this.alreadyModified)
+        if (!this.readTimeoutSet)
         {
             this.Port.ReadTimeout = (int)TimeSpan.FromSeconds(3).TotalMilliseconds;
-            this.alreadyModified = true;
+            this.readTimeoutSet = true;
         }
         await this.Port.BaseStream.WriteAsync(array, offset, count,cancellationToken).ConfigureAwait(false);
 
