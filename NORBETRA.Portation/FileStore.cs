@@ -63,9 +63,7 @@ namespace NORBETRA.Portation
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(T));
-                var deserialize = serializer.Deserialize(stream);
-                var result = Result.Ok<T>((T)deserialize);
-                return result;
+                return Result.Ok<T>((T)serializer.Deserialize(stream));
             }
             catch (Exception e)
             {

@@ -17,7 +17,7 @@ namespace SerialPortWrapper {
     /// </summary>
     internal sealed class BlueToothReader {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
-        private readonly byte[] _readBuffer = new byte[1024 * 1024];
+        private readonly byte[] _readBuffer = new byte[Constants.ReadBufferSize];
 
         /// <summary>
         /// Reads until the data ends with expectedEnd. Without an ending, it stops once no new data
@@ -163,11 +163,11 @@ namespace SerialPortWrapper {
 
             while (!cancellationToken.IsCancellationRequested) {
                 try {
-                    var x = await stream.ReadAsync(buffer, offset, count, cancellationToken);
-                    if (x == 0) throw new EndOfStreamException();
-                    read += x;
-                    offset += x;
-                    count -= x;
+                    var bytesRead = await stream.ReadAsync(buffer, offset, count, cancellationToken);
+                    if (bytesRead == 0) throw new EndOfStreamException();
+                    read += bytesRead;
+                    offset += bytesRead;
+                    count -= bytesRead;
 
                     if (count == 0) break;
                 }

@@ -4,15 +4,9 @@ using System.Threading.Tasks;
 
 namespace SerialPortWrapper {
     public static class LinkWaitForAsync {
-        /// <summary>
-        /// -10000 ticks is -1 ms, the value Timer and TimeSpan-based waits treat as infinite, so
-        /// overloads without a timeout wait until the pattern arrives or the token is cancelled.
-        /// </summary>
-        const long InfiniteTicks = -10000;
-
         public static Task<bool> WaitForAsync(
             this ILink link, byte[] array, CancellationToken cancellationToken) {
-            return WaitForAsyncImpl(link, array, 0, array.Length, new TimeSpan(InfiniteTicks), cancellationToken);
+            return WaitForAsyncImpl(link, array, 0, array.Length, Timeout.InfiniteTimeSpan, cancellationToken);
         }
 
         public static Task<bool> WaitForAsync(
@@ -22,7 +16,7 @@ namespace SerialPortWrapper {
                 array,
                 offset,
                 count,
-                new TimeSpan(InfiniteTicks),
+                Timeout.InfiniteTimeSpan,
                 cancellationToken);
         }
 
@@ -33,7 +27,7 @@ namespace SerialPortWrapper {
                 arraySegment.Array,
                 arraySegment.Offset,
                 arraySegment.Count,
-                new TimeSpan(InfiniteTicks),
+                Timeout.InfiniteTimeSpan,
                 cancellationToken);
         }
 
@@ -72,7 +66,7 @@ namespace SerialPortWrapper {
                 if (timeout > TimeSpan.Zero) {
                     // The period is infinite, so the timer fires at most once.
                     timer = new Timer(x => ((TaskCompletionSource<bool>)x)?.TrySetResult(false),
-                        completion, timeout, new TimeSpan(InfiniteTicks));
+                        completion, timeout, Timeout.InfiniteTimeSpan);
                 }
 
                 if (cancellationToken.CanBeCanceled) {
@@ -101,10 +95,10 @@ namespace SerialPortWrapper {
                 var read = 0;
                 var remaining = buffer.Length;
                 while (!cancellationToken.IsCancellationRequested) {
-                    var x = await link.ReadAsync(buffer, read, remaining, cancellationToken)
+                    var bytesRead = await link.ReadAsync(buffer, read, remaining, cancellationToken)
                         .ConfigureAwait(continueOnCapturedContext: false);
-                    read += x;
-                    remaining -= x;
+                    read += bytesRead;
+                    remaining -= bytesRead;
                     // The whole accumulated buffer is searched from the start each time, so a
                     // pattern split across two reads is still found.
                     if (read >= count && Helpers.IndexOf(buffer, 0, read, array, offset, count) >= 0) {
