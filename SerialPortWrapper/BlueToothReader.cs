@@ -30,13 +30,13 @@ namespace SerialPortWrapper {
             cancellationToken.ThrowIfCancellationRequested();
             while (!cancellationToken.IsCancellationRequested) {
                 try {
-                    var read = await stream.ReadAsync(_readBuffer, offset, _readBuffer.Length - offset,
+                    var bytesRead = await stream.ReadAsync(_readBuffer, offset, _readBuffer.Length - offset,
                         cancellationToken);
                     // Zero bytes: the peer closed the connection or the buffer is full, so no more
                     // data can come.
-                    if (read == 0)
+                    if (bytesRead == 0)
                         break;
-                    offset += read;
+                    offset += bytesRead;
                 }
                 catch (OperationCanceledException ex) {
                     Log.Error(ex.Message);
